@@ -36,7 +36,7 @@ namespace EZScan
             AzureServiceTokenProvider azureServiceTokenProvider;
             if (string.IsNullOrWhiteSpace(inputManager._certCN))
             {
-                azureServiceTokenProvider = new AzureServiceTokenProvider(authority: "https://login.microsoftonline.com/");
+                azureServiceTokenProvider = new AzureServiceTokenProvider(azureAdInstance: "https://login.microsoftonline.com/");
             }
             else
             {
@@ -53,7 +53,7 @@ namespace EZScan
                     $"TenantId={inputManager._tenantID};" +
                     $"CertificateThumbprint={thumbprint};" +
                     "CertificateStoreLocation=CurrentUser",
-                    authority: "https://login.microsoftonline.com/");
+                    azureAdInstance: "https://login.microsoftonline.com/");
             }
 
             HttpClient http = new HttpClient();
@@ -61,8 +61,8 @@ namespace EZScan
             ICAService caService = new CAService(consoleService);
             DNSService dnsService = new DNSService(consoleService);
 
-            string baseUri = "https://portal.scanhub.example";
-            string appId = "<app-id>";
+            string baseUri = Environment.GetEnvironmentVariable("EZMONITOR_URI") ?? "https://portal.scanhub.example";
+            string appId = Environment.GetEnvironmentVariable("EZMONITOR_APPID") ?? "<app-id>";
 
             IEZMonitorService eZMonitor = new EZMonitorService(consoleService, azureServiceTokenProvider, http, baseUri, appId, inputManager._subID);
 
@@ -200,7 +200,10 @@ namespace EZScan
                     configureApplicationInsightsLoggerOptions: (options) => { }
                 );
                 }
-                builder.AddEventLog();
+                if (OperatingSystem.IsWindows())
+                {
+                    builder.AddEventLog();
+                }
 
             });
 

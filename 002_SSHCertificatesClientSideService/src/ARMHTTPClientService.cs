@@ -402,7 +402,7 @@ namespace SSHCertificatesClientSide.Services
         {
             int scopeLevel = scope.Split('/').Length;
 
-            if (scopeLevel == 3 && scopeLevel == 5)
+            if (scopeLevel != 3 && scopeLevel != 5)
             {
                 throw new ArgumentNullException($"scope {scope}is not properly formated acceptable formats: /subscriptions/{{subGuid}}/resourceGroups/{{RG name}} or /subscriptions/{{subGuid}}");
             }

@@ -122,8 +122,8 @@ namespace EZScan.Services
                 domains.Add(Regex.Replace(certificateObj.SubjectName.Name.ToLower(), @"\s", "").Replace("cn=", ""));
 
                 cert.Domains = domains;
-                cert.IssuingCA = cert.IssuingCA;
-                cert.NotBefore = cert.NotBefore;
+                cert.IssuingCA = certificateObj.Issuer;
+                cert.NotBefore = certificateObj.NotBefore;
             }
             catch (Exception ex)
             {
@@ -143,7 +143,7 @@ namespace EZScan.Services
 
             if (extension != null)
             {
-                string[] extensions = extension.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                string[] extensions = extension.Split(new string[] { "\r\n", "\r", "\n", ", " }, StringSplitOptions.None);
                 foreach (string ext in extensions)
                 {
                     var dnsMatch = Regex.Match(ext, "^(.*)=(.*)");

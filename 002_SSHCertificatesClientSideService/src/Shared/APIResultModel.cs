@@ -1,0 +1,8 @@
+namespace SSHManWeb.Shared.Models
+{
+    public class APIResultModel
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+    }
+}
