@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -43,8 +44,9 @@ public class EZScanTests : IClassFixture<EZScanFixture>
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
+        return port;
     }
 
     private static async Task<string> Capture(Func<Task> run)
@@ -233,7 +235,7 @@ public class EZScanTests : IClassFixture<EZScanFixture>
         Assert.Equal("127.0.0.12", hosts[2].IPAddressToString);
 
         output = await Capture(async () => Assert.Empty(dns.GetDNSDomains("contoso.local", "dc02.contoso.local")));
-        Assert.Contains("Failed to enumerate zones from the server dc02.contoso.local", output);
+        Assert.Contains("Error: Get-DnsServerZone : Failed to enumerate zones from the server dc02.contoso.local.", output);
 
         Environment.SetEnvironmentVariable("PSModulePath", Paths.Root);
         try
@@ -254,6 +256,23 @@ public class EZScanTests : IClassFixture<EZScanFixture>
         string output = await Capture(async () => new ConsoleService(logger).WriteError(new InvalidOperationException("boom")));
         Assert.Equal("Error: boom", output.Trim());
         Assert.Equal("boom", Assert.Single(logger.Errors).Message);
+    }
+
+    [Fact]
+    public async Task SendsTheLogToApplicationInsights()
+    {
+        using var ingestion = new HttpListener();
+        int port = FreePort();
+        ingestion.Prefixes.Add($"http://127.0.0.1:{port}/");
+        ingestion.Start();
+        Task<HttpListenerContext> track = ingestion.GetContextAsync();
+
+        var ezscan = Process.Start("dotnet", new[] { typeof(InputManager).Assembly.Location, "-azt", "contoso", "-sub", "11111111-1111-1111-1111-111111111111", "-n", "corp", "-a", "nobody",
+            "-ai", $"InstrumentationKey=00000000-0000-0000-0000-000000000000;IngestionEndpoint=http://127.0.0.1:{port}/" });
+        Assert.Same(track, await Task.WhenAny(track, Task.Delay(30000)));
+        Assert.Equal("/v2/track", track.Result.Request.Url!.AbsolutePath);
+        track.Result.Response.Close();
+        await ezscan.WaitForExitAsync();
     }
 
     private class RecordingLogger : ILogger

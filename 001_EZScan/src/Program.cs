@@ -208,6 +208,8 @@ namespace EZScan
             });
 
             var serviceProvider = services.BuildServiceProvider();
+            // disposing the providers sends what Application Insights still holds
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => serviceProvider.Dispose();
             return serviceProvider.GetRequiredService<ILogger<Program>>();
         }
 

@@ -2,21 +2,14 @@
 # A DNS server is a folder under the one that $env:DNSSERVER_ZONES names; each of its zones is a zone file <zone>.dns
 # in master file format, one record a line ('@' is the zone apex, a line starting with blanks keeps the last owner).
 
-function Get-ServerFolder([string]$ComputerName) {
+function Get-DnsServerZone {
+    param([string]$ComputerName)
     $folder = Join-Path $env:DNSSERVER_ZONES $ComputerName
     if (-not (Test-Path -PathType Container $folder)) {
         Write-Error "Failed to enumerate zones from the server $ComputerName."
         return
     }
-    $folder
-}
-
-function Get-DnsServerZone {
-    param([string]$ComputerName)
-    $folder = Get-ServerFolder $ComputerName
-    if ($folder) {
-        Get-ChildItem $folder -Filter '*.dns' | ForEach-Object { [pscustomobject]@{ ZoneName = $_.BaseName; ZoneType = 'Primary' } }
-    }
+    Get-ChildItem $folder -Filter '*.dns' | ForEach-Object { [pscustomobject]@{ ZoneName = $_.BaseName; ZoneType = 'Primary' } }
 }
 
 function Get-DnsServerResourceRecord {
@@ -25,10 +18,8 @@ function Get-DnsServerResourceRecord {
         [Parameter(Mandatory)][ValidateSet('A')][string]$RRType,
         [string]$ComputerName)
     process {
-        $folder = Get-ServerFolder $ComputerName
-        if (-not $folder) { return }
         $owner = '@'
-        foreach ($line in Get-Content (Join-Path $folder "$ZoneName.dns")) {
+        foreach ($line in Get-Content (Join-Path $env:DNSSERVER_ZONES $ComputerName "$ZoneName.dns")) {
             $text = ($line -split ';')[0]
             $fields = @(-split $text)
             if ($fields.Count -eq 0 -or $fields[0].StartsWith('$')) { continue }

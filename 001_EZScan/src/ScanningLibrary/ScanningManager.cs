@@ -33,7 +33,7 @@ namespace ScanningLibrary.Manager
                 if (result != null)
                 {
                     results.Add(result);
-                    _output.WriteSuccess($"{result.Endpoint} {result.IPAddress}:{result.Port} {result.Subject} issued by {result.Issuer}, names: {string.Join(", ", result.Names)}, valid {result.NotBefore:u} to {result.NotAfter:u}, thumbprint {result.Thumbprint}");
+                    _output.WriteSuccess($"{(string.IsNullOrEmpty(result.Endpoint) ? "" : result.Endpoint + " ")}{result.IPAddress}:{result.Port} {result.Subject} issued by {result.Issuer}, names: {string.Join(", ", result.Names)}, valid {result.NotBefore:u} to {result.NotAfter:u}, thumbprint {result.Thumbprint}");
                 }
             });
             _output.WriteInformation($"Found {results.Count} certificates on {agent.Domains.Count} endpoints");

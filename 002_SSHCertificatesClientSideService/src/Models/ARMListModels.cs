@@ -16,26 +16,21 @@ namespace SSHCertificatesClientSide.Models
         public string Name { get; set; }
     }
 
-    public class AKVResultChild
+    /// <summary>
+    /// An ARM resource of a subscription
+    /// </summary>
+    public class ARMResourceModel
     {
         public string Id { get; set; }
         public string Name { get; set; }
         public string Location { get; set; }
     }
 
-    public class IoTHubResultChild
-    {
-        public string Id { get; set; }
-        public string Name { get; set; }
-        public string Location { get; set; }
-    }
+    public class AKVResultChild : ARMResourceModel { }
 
-    public class DPSResultChild
-    {
-        public string Id { get; set; }
-        public string Name { get; set; }
-        public string Location { get; set; }
-    }
+    public class IoTHubResultChild : ARMResourceModel { }
+
+    public class DPSResultChild : ARMResourceModel { }
 
     public class ARMSubscriptionResultModel : ARMListResultModel<SubscriptionValue> { }
 

@@ -23,6 +23,8 @@ namespace ezsshShared.Services
             script = "$ErrorView = 'NormalView'\n" + script;
             if (noProfile) startInfo.ArgumentList.Add("-NoProfile");
             if (nonInteractive) startInfo.ArgumentList.Add("-NonInteractive");
+            startInfo.ArgumentList.Add("-OutputFormat");
+            startInfo.ArgumentList.Add("Text");
             startInfo.ArgumentList.Add("-EncodedCommand");
             startInfo.ArgumentList.Add(Convert.ToBase64String(Encoding.Unicode.GetBytes(script)));
 
