@@ -130,8 +130,7 @@ public class EZScanTests : IClassFixture<EZScanFixture>
         TcpListener plain = Listen(client => client.GetStream().WriteAsync("220 ready\r\n"u8.ToArray()).AsTask());
         int tlsPort = ((IPEndPoint)tls.LocalEndpoint).Port;
 
-        string output = await Run("-a", "agent1", "-dns", "dc01.contoso.local", "-domain", "contoso.local", "-p", $"{((IPEndPoint)plain.LocalEndpoint).Port},{tlsPort},{ClosedPort}",
-            "-ai", "InstrumentationKey=00000000-0000-0000-0000-000000000000;IngestionEndpoint=http://127.0.0.1:9/");
+        string output = await Run("-a", "agent1", "-dns", "dc01.contoso.local", "-domain", "contoso.local", "-p", $"{((IPEndPoint)plain.LocalEndpoint).Port},{tlsPort},{ClosedPort}");
         tls.Stop();
         plain.Stop();
 
@@ -270,8 +269,9 @@ public class EZScanTests : IClassFixture<EZScanFixture>
         var ezscan = Process.Start("dotnet", new[] { typeof(InputManager).Assembly.Location, "-azt", "contoso", "-sub", "11111111-1111-1111-1111-111111111111", "-n", "corp", "-a", "nobody",
             "-ai", $"InstrumentationKey=00000000-0000-0000-0000-000000000000;IngestionEndpoint=http://127.0.0.1:{port}/" });
         Assert.Same(track, await Task.WhenAny(track, Task.Delay(30000)));
-        Assert.Equal("/v2/track", track.Result.Request.Url!.AbsolutePath);
-        track.Result.Response.Close();
+        HttpListenerContext context = await track;
+        Assert.Equal("/v2/track", context.Request.Url!.AbsolutePath);
+        context.Response.Close();
         await ezscan.WaitForExitAsync();
     }
 
