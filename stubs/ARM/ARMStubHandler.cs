@@ -90,21 +90,21 @@ namespace Stubs.ARM
             if (rest.Equals("/providers/Microsoft.Authorization/roleAssignments", StringComparison.OrdinalIgnoreCase))
             {
                 Match assignedTo = Regex.Match(filter, @"assignedTo\('((?:[^']|'')*)'\)");
-                var assignments = Items(sub, "roleAssignments").Select((a, i) => new JsonObject
-                {
-                    ["id"] = $"{AssignmentScope(subId, a)}/providers/Microsoft.Authorization/roleAssignments/{i}",
-                    ["properties"] = new JsonObject
-                    {
-                        ["scope"] = AssignmentScope(subId, a),
-                        ["roleDefinitionId"] = $"{subId}/providers/Microsoft.Authorization/roleDefinitions/{_tenant["roleDefinitions"]![a["role"]!.ToString()]}",
-                        ["principalId"] = a["principalId"]!.ToString()
-                    }
-                });
                 // assignedTo(): the principal's assignments at, above and below the scope; atScope(): all at the scope and above
-                return Page(assignments.Where(a => assignedTo.Success
-                    ? a["properties"]!["principalId"]!.ToString() == assignedTo.Groups[1].Value.Replace("''", "'")
-                        && (Within(a["properties"]!["scope"]!.ToString(), scope) || Within(scope, a["properties"]!["scope"]!.ToString()))
-                    : Within(scope, a["properties"]!["scope"]!.ToString())));
+                return Page(Items(sub, "roleAssignments").Select((a, i) => (a, i, at: AssignmentScope(subId, a)))
+                    .Where(x => assignedTo.Success
+                        ? x.a["principalId"]!.ToString() == assignedTo.Groups[1].Value.Replace("''", "'") && (Within(x.at, scope) || Within(scope, x.at))
+                        : Within(scope, x.at))
+                    .Select(x => new JsonObject
+                    {
+                        ["id"] = $"{x.at}/providers/Microsoft.Authorization/roleAssignments/{x.i}",
+                        ["properties"] = new JsonObject
+                        {
+                            ["scope"] = x.at,
+                            ["roleDefinitionId"] = $"{subId}/providers/Microsoft.Authorization/roleDefinitions/{_tenant["roleDefinitions"]![x.a["role"]!.ToString()]}",
+                            ["principalId"] = x.a["principalId"]!.ToString()
+                        }
+                    }));
             }
             if (rest.Equals("/providers/Microsoft.Authorization/roleDefinitions", StringComparison.OrdinalIgnoreCase))
             {

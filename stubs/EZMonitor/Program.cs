@@ -41,7 +41,8 @@ public static class EZMonitorServer
 
         app.Use(async (context, next) =>
         {
-            if (!context.Request.Headers.Authorization.ToString().StartsWith("Bearer ") || context.Request.Headers.Authorization.ToString().Length <= 7)
+            string authorization = context.Request.Headers.Authorization.ToString();
+            if (!authorization.StartsWith("Bearer ") || authorization.Length <= 7)
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
