@@ -96,7 +96,9 @@ public class EZScanTests : IClassFixture<EZScanFixture>
     [Fact]
     public async Task CommandLineShowsHelpAndRefusesMissingOrInconsistentOptions()
     {
-        Assert.Contains("EZScan will scan your endpoints", await Capture(() => new InputManager().ParseInput(new[] { "--help" })));
+        string help = await Run("--help");
+        Assert.Contains("EZScan will scan your endpoints", help);
+        Assert.DoesNotContain("Getting Domains and IPs to scan", help);
         int exitCode = 0;
         Assert.Contains("Option '--tenant' is required", await Capture(async () => exitCode = await new InputManager().ParseInput(new[] { "-sub", "s" })));
         Assert.NotEqual(0, exitCode);
@@ -232,6 +234,7 @@ public class EZScanTests : IClassFixture<EZScanFixture>
         Assert.Equal(new[] { "dc01.contoso.local", "app01.contoso.local", "app01.contoso.local", "intranet.contoso.local", "mail.contoso.local", "www.contoso.local" },
             hosts.Select(h => h.HostName));
         Assert.Equal("127.0.0.12", hosts[2].IPAddressToString);
+        Assert.Equal("build.lab.contoso.local", Assert.Single(dns.GetDNSDomains("lab.contoso.local", "dc01.contoso.local")).HostName);
 
         output = await Capture(async () => Assert.Empty(dns.GetDNSDomains("contoso.local", "dc02.contoso.local")));
         Assert.Contains("Error: Get-DnsServerZone : Failed to enumerate zones from the server dc02.contoso.local.", output);

@@ -61,15 +61,23 @@ namespace SSHCertificatesClientSide.Services
                     while (!string.IsNullOrWhiteSpace(armSubResult.NextLink))
                     {
                         r = await SendGetToARM(armSubResult.NextLink);
+                        if (!r.Success)
+                        {
+                            throw new Exception(r.Message);
+                        }
                         armSubResult = JsonConvert.DeserializeObject<ARMSubscriptionResultModel>(r.Message)!;
                         //get all subscriptions from results
                         subscriptions.AddRange(armSubResult.Value);
                     }
                 }
+                else
+                {
+                    throw new Exception(r.Message);
+                }
             }
             catch (Exception err)
             {
-                _logger?.LogError("Error getting subscription list", err);
+                _logger?.LogError(err, "Error getting subscription list");
             }
             return subscriptions;
 
@@ -96,15 +104,23 @@ namespace SSHCertificatesClientSide.Services
                     while (!string.IsNullOrWhiteSpace(armSubResult.NextLink))
                     {
                         r = await SendGetToARM(armSubResult.NextLink);
+                        if (!r.Success)
+                        {
+                            throw new Exception(r.Message);
+                        }
                         armSubResult = JsonConvert.DeserializeObject<ARMAKVResultModel>(r.Message)!;
                         //get all key vaults from results
                         akvs.AddRange(armSubResult.Value);
                     }
                 }
+                else
+                {
+                    throw new Exception(r.Message);
+                }
             }
             catch (Exception err)
             {
-                _logger?.LogError("Error getting subscription list", err);
+                _logger?.LogError(err, "Error getting subscription list");
             }
             return akvs;
 
@@ -130,10 +146,18 @@ namespace SSHCertificatesClientSide.Services
                     while (!string.IsNullOrWhiteSpace(armSubResult.NextLink))
                     {
                         r = await SendGetToARM(armSubResult.NextLink);
+                        if (!r.Success)
+                        {
+                            throw new Exception(r.Message);
+                        }
                         armSubResult = JsonConvert.DeserializeObject<ARMIoTHubResultModel>(r.Message)!;
                         //get all IotHubs from results
                         iotHubs.AddRange(armSubResult.Value);
                     }
+                }
+                else
+                {
+                    throw new Exception(r.Message);
                 }
             }
             catch (Exception err)
@@ -164,10 +188,18 @@ namespace SSHCertificatesClientSide.Services
                     while (!string.IsNullOrWhiteSpace(armSubResult.NextLink))
                     {
                         r = await SendGetToARM(armSubResult.NextLink);
+                        if (!r.Success)
+                        {
+                            throw new Exception(r.Message);
+                        }
                         armSubResult = JsonConvert.DeserializeObject<ARMDeviceProvisioningResultModel>(r.Message)!;
                         //get all DPSs from results
                         iotHubs.AddRange(armSubResult.Value);
                     }
+                }
+                else
+                {
+                    throw new Exception(r.Message);
                 }
             }
             catch (Exception err)
@@ -242,7 +274,14 @@ namespace SSHCertificatesClientSide.Services
                                 || item.Properties.RoleDefinitionId.Contains("/providers/Microsoft.Authorization/roleDefinitions/b24988ac-6180-42a0-ab88-20f7382dd24c", StringComparison.InvariantCultureIgnoreCase))
                     {
                         scopesOwned.Add(new ScopeInfoModel(sub));
-                        scopesOwned.AddRange(await GetallRGsInSub(sub));
+                        try
+                        {
+                            scopesOwned.AddRange(await GetallRGsInSub(sub));
+                        }
+                        catch (Exception err)
+                        {
+                            _logger?.LogError(err, "Error getting resource groups");
+                        }
                     }
                 }
                 if (scopeLevel == 5)
@@ -289,7 +328,7 @@ namespace SSHCertificatesClientSide.Services
             }
             catch (Exception err)
             {
-                _logger?.LogError("Error getting resource groups list", err);
+                _logger?.LogError(err, "Error getting resource groups list");
 
             }
             if (armError != null)
@@ -320,7 +359,7 @@ namespace SSHCertificatesClientSide.Services
             }
             catch (Exception err)
             {
-                _logger?.LogError("Error getting user Scopes", err);
+                _logger?.LogError(err, "Error getting user Scopes");
 
             }
             if (armError != null)
@@ -423,7 +462,7 @@ namespace SSHCertificatesClientSide.Services
             }
             catch (Exception err)
             {
-                _logger?.LogError("Error getting Scope ACLs", err);
+                _logger?.LogError(err, "Error getting Scope ACLs");
 
             }
             if (armError != null)

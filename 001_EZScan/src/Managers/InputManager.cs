@@ -21,7 +21,7 @@ namespace EZScan.Managers
         public string _networkName { get; set; }
 
         //Parse the inputs and set the public properties
-        //Returns the exit code of the command invocation
+        //Returns the exit code of the command invocation, or 1 when it only showed help or version
         public async Task<int> ParseInput(string[] args)
         {
             var caOption = CreateCAOption();
@@ -60,7 +60,9 @@ namespace EZScan.Managers
             }, caOption, dnsServerOption, templatesOption, appInsightsOption, tenantOption, subIDOption,
                certSubOption, azAppOption, ports, dnsDomain, agentNameOption, networkNameOption);
 
-            return await rootCommand.InvokeAsync(args);
+            int exitCode = await rootCommand.InvokeAsync(args);
+            // help and version don't run the handler, so the required tenant stays unset
+            return exitCode == 0 && _tenantID == null ? 1 : exitCode;
         }
 
         public bool ValidateInput(IOutputService consoleService)
@@ -94,7 +96,7 @@ namespace EZScan.Managers
             var portsAreOk = true;
             foreach (var port in ports)
             {
-                if(!int.TryParse(port, out var portNumber))
+                if(!int.TryParse(port, out var portNumber) || portNumber < 1 || portNumber > 65535)
                 {
                     var errorMessage = $"Error: {port} is not a valid port number";
                     consoleService.WriteError(errorMessage);

@@ -25,7 +25,7 @@ $DomainName = '" + windowsDomain?.Replace("'", "''") + @"'
 $Zones = @(Get-DnsServerZone -ComputerName $DNSServer)
 ForEach ($Zone in $Zones) {
     if($Zone.ZoneName -eq $DomainName){
-	    $Zone | Get-DnsServerResourceRecord -RRType 'A' -ComputerName $DNSServer | Select-Object -Property HostName -ExpandProperty RecordData | Select-Object -Property HostName  -ExpandProperty IPv4Address | Select-Object -Property HostName, IPAddressToString | ConvertTo-Json }}";
+	    ConvertTo-Json -InputObject @($Zone | Get-DnsServerResourceRecord -RRType 'A' -ComputerName $DNSServer | Select-Object -Property HostName -ExpandProperty RecordData | Select-Object -Property HostName  -ExpandProperty IPv4Address | Select-Object -Property HostName, IPAddressToString) }}";
 
             List<DNSResultModel>? hosts = new List<DNSResultModel>();
 
