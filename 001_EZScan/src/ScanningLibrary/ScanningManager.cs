@@ -13,7 +13,7 @@ namespace ScanningLibrary.Manager
         private readonly IEZMonitorService _ezMonitor;
         private readonly ScanningService _scanningService;
 
-        public ScanningManager(IOutputService output, ConsoleService telemetryClient, IEZMonitorService ezMonitor, ScanningService scanningService)
+        public ScanningManager(IOutputService output, ConsoleService consoleService, IEZMonitorService ezMonitor, ScanningService scanningService)
         {
             _output = output;
             _ezMonitor = ezMonitor;

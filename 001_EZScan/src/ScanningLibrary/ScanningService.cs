@@ -12,7 +12,7 @@ namespace ScanningLibrary.Services
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
 
-        public ScanningService(IOutputService output, ConsoleService telemetryClient, HttpClient httpClient, IEZMonitorService ezMonitor)
+        public ScanningService(IOutputService output, ConsoleService consoleService, HttpClient httpClient, IEZMonitorService ezMonitor)
         {
         }
 

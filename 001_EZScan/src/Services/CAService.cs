@@ -16,10 +16,10 @@ namespace EZScan.Services
 
         private const int CV_OUT_BASE64HEADER = 0;
         private const int CV_OUT_BINARY = 2;
-        private readonly ConsoleService _telemetryClient;
+        private readonly ConsoleService _consoleService;
         public CAService(ConsoleService consoleService)
         {
-            _telemetryClient = consoleService;
+            _consoleService = consoleService;
         }
 
         public List<ADCSCertModel> GetCACerts(string caName, string monitoredTemplates)
@@ -107,7 +107,7 @@ namespace EZScan.Services
             }
             catch (Exception ex)
             {
-                _telemetryClient.WriteError(ex);
+                _consoleService.WriteError(ex);
             }
             return null;
         }
@@ -127,7 +127,7 @@ namespace EZScan.Services
             }
             catch (Exception ex)
             {
-                _telemetryClient.WriteError(ex);
+                _consoleService.WriteError(ex);
             }
         }
 
