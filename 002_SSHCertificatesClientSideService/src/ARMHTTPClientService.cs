@@ -97,20 +97,20 @@ namespace SSHCertificatesClientSide.Services
                 APIResultModel r = await SendGetToARM($"https://management.azure.com/subscriptions/{subID}/resources?$filter=resourceType eq 'Microsoft.KeyVault/vaults'&api-version=2019-09-01");
                 if (r.Success)
                 {
-                    ARMAKVResultModel armSubResult = JsonConvert.DeserializeObject<ARMAKVResultModel>(r.Message)!;
+                    ARMAKVResultModel armAKVResult = JsonConvert.DeserializeObject<ARMAKVResultModel>(r.Message)!;
                     //get all key vaults from results
-                    akvs.AddRange(armSubResult.Value);
+                    akvs.AddRange(armAKVResult.Value);
                     //check if more results to extract
-                    while (!string.IsNullOrWhiteSpace(armSubResult.NextLink))
+                    while (!string.IsNullOrWhiteSpace(armAKVResult.NextLink))
                     {
-                        r = await SendGetToARM(armSubResult.NextLink);
+                        r = await SendGetToARM(armAKVResult.NextLink);
                         if (!r.Success)
                         {
                             throw new Exception(r.Message);
                         }
-                        armSubResult = JsonConvert.DeserializeObject<ARMAKVResultModel>(r.Message)!;
+                        armAKVResult = JsonConvert.DeserializeObject<ARMAKVResultModel>(r.Message)!;
                         //get all key vaults from results
-                        akvs.AddRange(armSubResult.Value);
+                        akvs.AddRange(armAKVResult.Value);
                     }
                 }
                 else
@@ -139,20 +139,20 @@ namespace SSHCertificatesClientSide.Services
                 APIResultModel r = await SendGetToARM($"https://management.azure.com/subscriptions/{subID}/resources?$filter=resourceType eq 'Microsoft.Devices/IotHubs'&api-version=2021-04-01");
                 if (r.Success)
                 {
-                    ARMIoTHubResultModel armSubResult = JsonConvert.DeserializeObject<ARMIoTHubResultModel>(r.Message)!;
+                    ARMIoTHubResultModel armIoTHubResult = JsonConvert.DeserializeObject<ARMIoTHubResultModel>(r.Message)!;
                     //get all IotHubs from results
-                    iotHubs.AddRange(armSubResult.Value);
+                    iotHubs.AddRange(armIoTHubResult.Value);
                     //check if more results to extract
-                    while (!string.IsNullOrWhiteSpace(armSubResult.NextLink))
+                    while (!string.IsNullOrWhiteSpace(armIoTHubResult.NextLink))
                     {
-                        r = await SendGetToARM(armSubResult.NextLink);
+                        r = await SendGetToARM(armIoTHubResult.NextLink);
                         if (!r.Success)
                         {
                             throw new Exception(r.Message);
                         }
-                        armSubResult = JsonConvert.DeserializeObject<ARMIoTHubResultModel>(r.Message)!;
+                        armIoTHubResult = JsonConvert.DeserializeObject<ARMIoTHubResultModel>(r.Message)!;
                         //get all IotHubs from results
-                        iotHubs.AddRange(armSubResult.Value);
+                        iotHubs.AddRange(armIoTHubResult.Value);
                     }
                 }
                 else
@@ -175,26 +175,26 @@ namespace SSHCertificatesClientSide.Services
         /// <returns></returns>
         public async Task<List<DPSResultChild>> GetSubDPSAsync(string subID)
         {
-            List<DPSResultChild> iotHubs = new();
+            List<DPSResultChild> provisioningServices = new();
             try
             {
                 APIResultModel r = await SendGetToARM($"https://management.azure.com/subscriptions/{subID}/resources?$filter=resourceType eq 'Microsoft.Devices/ProvisioningServices'&api-version=2021-04-01");
                 if (r.Success)
                 {
-                    ARMDeviceProvisioningResultModel armSubResult = JsonConvert.DeserializeObject<ARMDeviceProvisioningResultModel>(r.Message)!;
+                    ARMDeviceProvisioningResultModel armDPSResult = JsonConvert.DeserializeObject<ARMDeviceProvisioningResultModel>(r.Message)!;
                     //get all DPS from results
-                    iotHubs.AddRange(armSubResult.Value);
+                    provisioningServices.AddRange(armDPSResult.Value);
                     //check if more results to extract
-                    while (!string.IsNullOrWhiteSpace(armSubResult.NextLink))
+                    while (!string.IsNullOrWhiteSpace(armDPSResult.NextLink))
                     {
-                        r = await SendGetToARM(armSubResult.NextLink);
+                        r = await SendGetToARM(armDPSResult.NextLink);
                         if (!r.Success)
                         {
                             throw new Exception(r.Message);
                         }
-                        armSubResult = JsonConvert.DeserializeObject<ARMDeviceProvisioningResultModel>(r.Message)!;
+                        armDPSResult = JsonConvert.DeserializeObject<ARMDeviceProvisioningResultModel>(r.Message)!;
                         //get all DPSs from results
-                        iotHubs.AddRange(armSubResult.Value);
+                        provisioningServices.AddRange(armDPSResult.Value);
                     }
                 }
                 else
@@ -207,7 +207,7 @@ namespace SSHCertificatesClientSide.Services
                 _logger?.LogError(err, "Error getting DPS list");
 
             }
-            return iotHubs;
+            return provisioningServices;
 
         }
 
@@ -276,7 +276,7 @@ namespace SSHCertificatesClientSide.Services
                         scopesOwned.Add(new ScopeInfoModel(sub));
                         try
                         {
-                            scopesOwned.AddRange(await GetallRGsInSub(sub));
+                            scopesOwned.AddRange(await GetAllRGsInSub(sub));
                         }
                         catch (Exception err)
                         {
@@ -297,7 +297,7 @@ namespace SSHCertificatesClientSide.Services
             return scopesOwned.Distinct();
         }
 
-        private async Task<List<ScopeInfoModel>> GetallRGsInSub(SubscriptionValue sub)
+        private async Task<List<ScopeInfoModel>> GetAllRGsInSub(SubscriptionValue sub)
         {
             List<ScopeInfoModel> scopesOwned = new List<ScopeInfoModel>();
             List<SubscriptionValue> RGs = await GetSubRGs(sub.Id);
@@ -312,13 +312,13 @@ namespace SSHCertificatesClientSide.Services
         {
 
             ARMError? armError = null;
-            ARMSubscriptionResultModel armRBACResult = new ARMSubscriptionResultModel();
+            ARMSubscriptionResultModel armRGResult = new ARMSubscriptionResultModel();
             try
             {
                 APIResultModel r = await SendGetToARM($"https://management.azure.com{subScope}/resourcegroups?api-version=2020-06-01");
                 if (r.Success)
                 {
-                    armRBACResult = JsonConvert.DeserializeObject<ARMSubscriptionResultModel>(r.Message)!;
+                    armRGResult = JsonConvert.DeserializeObject<ARMSubscriptionResultModel>(r.Message)!;
 
                 }
                 else
@@ -333,11 +333,9 @@ namespace SSHCertificatesClientSide.Services
             }
             if (armError != null)
             {
-                {
-                    throw new Exception(armError.Message);
-                }
+                throw new Exception(armError.Message);
             }
-            return armRBACResult.Value;
+            return armRGResult.Value;
         }
 
         private async Task<List<ARMACLs>> GetUserScopeACLs(string scope, string userID)
@@ -364,9 +362,7 @@ namespace SSHCertificatesClientSide.Services
             }
             if (armError != null)
             {
-                {
-                    throw new Exception(armError.Message);
-                }
+                throw new Exception(armError.Message);
             }
             return armRBACResult.Value;
         }
@@ -377,9 +373,9 @@ namespace SSHCertificatesClientSide.Services
             {
                 throw new ArgumentNullException("sub Id cannot be empty");
             }
-            List<AzureResourceGraphClientRequestModel> azureResourceGraphGetrequests = BuildGraphResponse(subId, resourceGroup);
+            List<AzureResourceGraphClientRequestModel> azureResourceGraphRequests = BuildGraphRequests(subId, resourceGroup);
             List<Task<APIResultModel>> tasks = new List<Task<APIResultModel>>();
-            foreach (AzureResourceGraphClientRequestModel req in azureResourceGraphGetrequests)
+            foreach (AzureResourceGraphClientRequestModel req in azureResourceGraphRequests)
             {
                 tasks.Add(SendPostToARM("https://management.azure.com/providers/Microsoft.ResourceGraph/resources?api-version=2019-04-01", JsonConvert.SerializeObject(req)));
 
@@ -467,9 +463,7 @@ namespace SSHCertificatesClientSide.Services
             }
             if (armError != null)
             {
-                {
-                    throw new Exception(armError.Message);
-                }
+                throw new Exception(armError.Message);
             }
             return armRBACResult.Value;
         }
@@ -503,7 +497,7 @@ namespace SSHCertificatesClientSide.Services
         }
 
 
-        private List<AzureResourceGraphClientRequestModel> BuildGraphResponse(string subId, string? resourceGroup)
+        private List<AzureResourceGraphClientRequestModel> BuildGraphRequests(string subId, string? resourceGroup)
         {
 
             var actions = new List<AzureResourceGraphClientRequestModel>() { BuildVMGraphRequest(subId, resourceGroup), BuildHDInsightGraphRequest(subId, resourceGroup) };
