@@ -142,8 +142,7 @@ namespace EZScan
                 else if (dnsresult.Any())
                 {
                     consoleService.WriteInformation("Updating EZMonitor DNS entries");
-                    string firstLastNameRange = endpoints.DNSRange;
-                    string[] ranges = firstLastNameRange.Split('-');
+                    string[] ranges = endpoints.DNSRange.Split('-');
 
                     char firstLetter = ranges[0][0];
                     char lastLetter = ranges[1][0];

@@ -33,7 +33,7 @@ namespace EZScan.Managers
             var azAppOption = CreateAZAppOption();
             var dnsDomain = CreateDNSDomainOption();
             var ports = CreatePortsOption();
-            var appInsightsOption = CreateAppInsigtsOption();
+            var appInsightsOption = CreateAppInsightsOption();
             var agentNameOption = CreateAgentNameOption();
             var networkNameOption = CreateNetworkNameOption();
 
@@ -210,7 +210,7 @@ namespace EZScan.Managers
             return portsOption;
         }
 
-        private Option<string> CreateAppInsigtsOption()
+        private Option<string> CreateAppInsightsOption()
         {
             var appInsightsOption = new Option<string>(new[] { "--appInsights", "-ai" }, getDefaultValue: () => { return ""; }, description: "Application Insights Connection string")
             {
